@@ -1,0 +1,15 @@
+using System;
+
+namespace QuareFen.AppCenter.Bootstrapper.Installations
+{
+	/// <summary>
+	/// Equality compares all four members; Error matches only the same exception instance.
+	/// </summary>
+	public record InstallationResult
+	(
+		PackageInfo packageInfo,
+		bool IsSuccessful,
+		Version Version,
+		Exception Error
+	);
+}
