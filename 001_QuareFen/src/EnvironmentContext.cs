@@ -2,7 +2,6 @@ using QuareFen.Configuration;
 using QuareFen.Constants;
 using System;
 using System.Collections.Generic;
-using static QuareFen.Constants.Environment;
 
 namespace QuareFen
 {

@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using GoogleAnalyticsMinimalCode;
 using Microsoft.Win32;
 using QuareFen.AppCenter.Bootstrapper.Installations;
-using QuareFen.AppCenter.Bootstrapper.QuareFen.Core.Contracts;
 using QuareFen.Configuration;
 using QuareFen.Configuration.Installer;
 using QuareFen.Constants;

@@ -2,6 +2,7 @@ using QuareFen.Logging;
 using QuareFen.Windows;
 using Mono.Options;
 using Sentry;
+using Attachment = Sentry.SentryAttachment;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -1,0 +1,14 @@
+namespace QuareFen.Constants
+{
+    public enum EnvironmentType
+    {
+        Production,
+        Test,
+        Experimental
+    }
+
+    public enum BuildType
+    {
+        Production
+    }
+}

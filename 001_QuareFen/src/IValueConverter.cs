@@ -1,0 +1,7 @@
+namespace QuareFen
+{
+    public interface IValueConverter<TOutput>
+    {
+        TOutput Convert(object value);
+    }
+}

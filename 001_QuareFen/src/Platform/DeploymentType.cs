@@ -1,0 +1,9 @@
+namespace QuareFen.Platform
+{
+    public enum DeploymentType
+    {
+        Desktop,
+        MicrosoftStore,
+        SideLoading
+    }
+}

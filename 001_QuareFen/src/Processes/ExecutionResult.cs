@@ -1,0 +1,6 @@
+using System;
+
+namespace QuareFen.Processes
+{
+    public record ExecutionResult(bool Success, Exception Error);
+}

@@ -1,0 +1,7 @@
+namespace QuareFen.Windows
+{
+    public interface IDeploymentContext
+    {
+        QuareFen.Platform.DeploymentType DeploymentType { get; }
+    }
+}
