@@ -5,9 +5,10 @@ cd "$(dirname "$0")"
 dotnet build QuareFen.slnx -nologo -v q
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 results=$(mktemp -d)
-# The tests write the user's files (device id, logs, Mono's registry) in a home of their own.
-export HOME="$results/home" MONO_IOMAP=all
-mkdir -p "$HOME"
+# The tests write the user's files (device id, logs, Mono's registry) in a home of their own,
+# the machine's registry in a folder of their own, and find the sc.exe stand-in on the PATH.
+export HOME="$results/home" MONO_REGISTRY_PATH="$results/registry" MONO_IOMAP=all PATH="$PWD/stubs/bin:$PATH"
+mkdir -p "$HOME" "$MONO_REGISTRY_PATH"
 set +e
 mono "$runner" tests/QuareFen.Tests/bin/Debug/net48/QuareFen.Tests.dll -noshadow -xml "$results/results.xml"
 code=$?
