@@ -45,11 +45,8 @@ namespace WebCompanionInstaller.AppCore
     /// </summary>
     internal class GetFeatureFlagDataStep : InstallationStep
     {
-        private readonly string[] args;
-
         public GetFeatureFlagDataStep(string[] args)
         {
-            this.args = args;
         }
 
         public override void Perform()
@@ -97,11 +94,8 @@ namespace WebCompanionInstaller.AppCore
     /// </summary>
     internal class UpdatePrerequisiteStep : PrerequisitesStep
     {
-        private readonly string[] args;
-
         public UpdatePrerequisiteStep(string[] args)
         {
-            this.args = args;
         }
 
         public override void Perform()

@@ -289,8 +289,7 @@ namespace WebCompanionInstaller.AppCore
             }
 
             Remove(InstallBitDefenderService.ServiceName);
-            Create(InstallBitDefenderService.ServiceName, Path.Combine(this.serviceFolder, InstallBitDefenderService.ExeName));
-            Sc("start " + InstallBitDefenderService.ServiceName);
+            new InstallBitDefenderService(this.serviceFolder, false, null).Perform();
         }
     }
 
