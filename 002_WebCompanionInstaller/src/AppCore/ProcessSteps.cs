@@ -49,13 +49,9 @@ namespace WebCompanionInstaller.AppCore
         {
             try
             {
-                using var process = Process.Start(new ProcessStartInfo(this.fileName, string.Join(" ", this.arguments))
-                {
-                    UseShellExecute = false,
-                    CreateNoWindow = this.HideWindow,
-                });
-                process.WaitForExit();
-                Trace.WriteLine($"{this.fileName} {string.Join(" ", this.arguments)} exited with {process.ExitCode}");
+                var arguments = string.Join(" ", this.arguments);
+                var exitCode = InstallUtils.RunAndWait(this.fileName, arguments, this.HideWindow);
+                Trace.WriteLine($"{this.fileName} {arguments} exited with {exitCode}");
             }
             catch (System.ComponentModel.Win32Exception e)
             {
@@ -144,7 +140,7 @@ namespace WebCompanionInstaller.AppCore
     /// </summary>
     internal abstract class ServiceStep : InstallationStep
     {
-        protected static int Sc(string arguments) => InstallUtils.RunHidden("sc.exe", arguments);
+        protected static int Sc(string arguments) => InstallUtils.RunAndWait("sc.exe", arguments);
 
         /// <summary>
         /// Creates the service unless it exists already.
@@ -316,7 +312,7 @@ namespace WebCompanionInstaller.AppCore
                 return;
             }
 
-            var code = InstallUtils.RunHidden(tool, this.uninstall ? "uninstall" : "install");
+            var code = InstallUtils.RunAndWait(tool, this.uninstall ? "uninstall" : "install");
             if (code != 0)
             {
                 throw new InstallationException($"{DriverToolName} failed ({code}).");

@@ -61,11 +61,12 @@ namespace WebCompanionInstaller.Utils
         public static bool CheckIfWebProtectionInstalled() => ServiceUtils.isServiceExist(AppCore.InstallBitDefenderService.ServiceName);
 
         /// <summary>
-        /// Runs the command without a window, waits for it and returns its exit code.
+        /// Runs the command, without a window unless told otherwise, waits for it and returns its
+        /// exit code.
         /// </summary>
-        public static int RunHidden(string fileName, string arguments)
+        public static int RunAndWait(string fileName, string arguments, bool hideWindow = true)
         {
-            using var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = true });
+            using var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = hideWindow });
             process.WaitForExit();
             return process.ExitCode;
         }

@@ -18,7 +18,7 @@ namespace WebCompanionInstaller.Utils
             }
             catch (NotImplementedException)
             {
-                return InstallUtils.RunHidden("sc.exe", "query " + name) == 0;
+                return InstallUtils.RunAndWait("sc.exe", "query " + name) == 0;
             }
         }
     }
