@@ -457,19 +457,22 @@ namespace WebCompanionInstaller
 
         internal static IEnumerable<IInstallationStep> GetEnableWPProcedure(params string[] args)
         {
+            // The application is stopped below, so a failure restarts it as after an update.
+            Controller.IsUpdate = true;
+
             var tempFolder = Path.GetTempPath();
 
             CommunicationUtils.InitProgressCounter(15, "Preparing for enabling Web Protection");
 
             var owner = ProcessAsUser.GetProcessOwner(Process.GetCurrentProcess().Id).ToLower();
-            var bAsUser = owner.Contains("system") || owner.Contains("système") || owner.Contains("sistema") || owner.Contains("система");
+            bAsUser = owner.Contains("system") || owner.Contains("système") || owner.Contains("sistema") || owner.Contains("система");
 
             Trace.WriteLine("WebCompanionInstaller owner=" + owner);
             Trace.WriteLine("AsUser=" + bAsUser);
 
             var cmdArgs = new CmdLineArgs(args);
             Controller.bPreProd = cmdArgs.CheckArg("preprod");
-            string username = string.Empty;
+            username = string.Empty;
             if (cmdArgs.CheckArg("username"))
             {
                 username = cmdArgs.GetArgValue("username");
@@ -543,9 +546,6 @@ namespace WebCompanionInstaller
                 InitMessage = "Applying update for distributed components..."
             };
 
-            // This procedure uses its own local bAsUser and username. After a failure here,
-            // StepExecuter does not restart the application unless the update procedure has
-            // already run in this process.
             yield return new RunWebCompanion(Path.Combine(InstallUtils.GetWcRunFolder(), "WebCompanion.exe"), "")    //25
             {
                 preprod = Controller.bPreProd,

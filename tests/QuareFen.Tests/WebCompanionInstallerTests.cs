@@ -165,6 +165,11 @@ namespace QuareFen.Tests
             Assert.False(Directory.Exists(InstallUtils.GetRoamingAppDataWCFolder()));
             Assert.NotNull(Uninstall(Registry.LocalMachine));
             Assert.StartsWith("RUNNING", Service(InstallBitDefenderService.ServiceName));
+
+            // The application was stopped, so a failed download starts it again.
+            this.server.Responses["/update/WebCompanion.zip"] = Encoding.UTF8.GetBytes("not a zip");
+            Assert.Equal(-1, Controller.RunEnableWP(() => false, "/enablewp"));
+            this.AssertStarted("WebCompanion.exe /silent /restart");
         }
 
         [Fact]
