@@ -46,7 +46,8 @@ namespace QuareFen
             {
                 try
                 {
-                    mutex = new Mutex(initiallyOwned: false, mutexName);
+                    // One mutex is kept across calls, so a repeated check opens no new handle.
+                    mutex ??= new Mutex(initiallyOwned: false, mutexName);
                     // A zero timeout polls without blocking; false means another process holds the
                     // mutex.
                     hasHandle = mutex.WaitOne(millisecondsTimeout: 0, exitContext: false);
@@ -84,7 +85,11 @@ namespace QuareFen
         /// <param name="disposing">True to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
         protected virtual void Dispose(bool disposing)
         {
-            EnsureCalledOnOwnerThread();
+            // The finalizer runs on its own thread and touches no mutex, so only Dispose() is pinned.
+            if (disposing)
+            {
+                EnsureCalledOnOwnerThread();
+            }
 
             if (!disposed)
             {

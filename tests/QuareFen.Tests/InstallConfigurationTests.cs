@@ -30,9 +30,9 @@ namespace QuareFen.Tests
 
         /// <summary>
         /// A PE-like file with a certificate table offset and the payload, its size and the marker
-        /// at the end.
+        /// at the end; x64 writes a PE32+ optional header.
         /// </summary>
-        internal static string WriteExeWithPayload(string json)
+        internal static string WriteExeWithPayload(string json, bool x64 = false)
         {
             var path = TempFile("setup.exe");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -40,7 +40,9 @@ namespace QuareFen.Tests
             writer.Write(Encoding.ASCII.GetBytes("MZ"));
             writer.Write(new byte[62]);
             writer.Write(Encoding.ASCII.GetBytes("PE\0\0"));
-            writer.Write(new byte[148]);
+            writer.Write(new byte[20]);
+            writer.Write((ushort)(x64 ? 0x20b : 0x10b));
+            writer.Write(new byte[x64 ? 142 : 126]);
             writer.Write(300u);
             writer.Write(new byte[300]);
             var payload = Encoding.UTF8.GetBytes(json);
@@ -77,6 +79,8 @@ namespace QuareFen.Tests
             var exe = WriteExeWithPayload("{\"Products\":[\"mobipdf\"],\"OptionalModules\":[],\"Permile\":\"\",\"AnalyticsId\":\"payload-id\",\"GA4QuareFenPrimary\":\"AppCenterBootstrapper\"}");
             Assert.True(new ExePayloadReader(exe).TryReadPayload(out var json));
             Assert.True(new ExePayloadParser().TryParse(json, out var payload));
+            Assert.True(new ExePayloadReader(WriteExeWithPayload("{}", x64: true)).TryReadPayload(out var x64Json));
+            Assert.Equal("{}", x64Json);
 
             var storePath = TempFile("data.json");
             var logger = new MobiInstallerLogger();

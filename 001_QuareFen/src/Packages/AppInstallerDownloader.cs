@@ -27,7 +27,7 @@ namespace QuareFen.Packages
             using var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(userAgent);
             httpClient.Timeout = TimeSpan.FromSeconds(10);
-            var stream = await httpClient.GetStreamAsync(appInstallerUri, cancellationToken).ConfigureAwait(false);
+            using var stream = await httpClient.GetStreamAsync(appInstallerUri, cancellationToken).ConfigureAwait(false);
             using var memoryStream = new System.IO.MemoryStream();
             // Buffering the whole response gives the parser a seekable stream.
             await stream.CopyToAsync(memoryStream).ConfigureAwait(false);

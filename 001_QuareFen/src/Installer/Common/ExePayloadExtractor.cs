@@ -94,7 +94,8 @@ namespace QuareFen.Installer.Common
 
         /// <summary>
         /// Scans from the current stream position for the first "PE\0\0" byte sequence. The 4 bytes
-        /// read 148 bytes after it are taken as the certificate table's file offset.
+        /// read 148 bytes after it (164 for a PE32+ image) are taken as the certificate table's
+        /// file offset.
         /// </summary>
         private bool TryGetCertificateTableOffset(FileStream fileStream, out long certTableOffset)
         {
@@ -141,8 +142,11 @@ namespace QuareFen.Installer.Common
                 return false;
             }
 
-            // this is for a x64 bit exe
-            fileStream.Seek(148, SeekOrigin.Current);
+            // The optional header follows the 20-byte file header. Its magic is 0x20b for a x64
+            // (PE32+) exe, whose certificate table entry lies 16 bytes further on than in PE32.
+            fileStream.Seek(20, SeekOrigin.Current);
+            int magic = fileStream.ReadByte() | (fileStream.ReadByte() << 8);
+            fileStream.Seek((magic == 0x20b ? 164 : 148) - 22, SeekOrigin.Current);
 
             if (fileStream.Read(intBytes, 0, intBytes.Length) != intBytes.Length)
             {
