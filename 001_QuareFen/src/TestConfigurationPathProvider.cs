@@ -1,3 +1,4 @@
+using QuareFen.Constants;
 using QuareFen.Platform;
 
 namespace QuareFen
@@ -7,7 +8,7 @@ namespace QuareFen
         public static string GetConfigurationPath(DeploymentType deploymentType)
         {
             // Returns this same fixed path for every deployment type.
-            return @"c:\_MS_\MSOS_test_config.xml";
+            return TestConfigurationConstants.TestConfigurationFilePath;
         }
     }
 }

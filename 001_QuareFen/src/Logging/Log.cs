@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
+using QuareFen.Constants;
 
 namespace QuareFen.Logging
 {
@@ -37,7 +38,7 @@ namespace QuareFen.Logging
             // Logs go under <user profile>\.quarefen\logs\<logDirName>, the folder that also holds
             // the device id file. The file name is the UTC start time in invariant digits, so two
             // starts in the same second share one file, appended.
-            string logsDir = Path.Combine(userDirectory, ".quarefen", "logs", logDirName);
+            string logsDir = Path.Combine(userDirectory, DirectoryConstants.QuareFenUserDirectoryName, "logs", logDirName);
             if (!Directory.Exists(logsDir))
                 Directory.CreateDirectory(logsDir);
 

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
+using QuareFen.Constants;
 using QuareFen.Hash;
 using QuareFen.Logging;
 using Windows.Foundation.Metadata;
@@ -94,9 +95,9 @@ namespace QuareFen.Windows
                     {
                         // Get the user profile folder
                         string userProfileFolder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                        var msAppDataFolder = Path.Combine(userProfileFolder, ".quarefen");
+                        var quareFenFolderPath = Path.Combine(userProfileFolder, DirectoryConstants.QuareFenUserDirectoryName);
 
-                        quarefenDeviceIdFilePath = Path.Combine(msAppDataFolder, DeviceIdFileName);
+                        quarefenDeviceIdFilePath = Path.Combine(quareFenFolderPath, DeviceIdFileName);
                     }
 
                     return quarefenDeviceIdFilePath;

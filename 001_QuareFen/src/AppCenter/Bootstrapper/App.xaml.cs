@@ -173,7 +173,7 @@ namespace QuareFen.AppCenter.Bootstrapper
                 // Named system-wide manual-reset event, created unsignalled if it does not exist
                 // yet. The launched installer must set the event under this exact name. If it was
                 // already set, the wait returns at once.
-                using var eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, "AppCenterMainWindowShown");
+                using var eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, AppCenterConstants.MainWindowShownEventWaitHandleName);
                 // A timeout is only logged. The success event has already been sent and no error
                 // dialog follows.
                 var eventReceived = eventWaitHandle.WaitOne(TimeSpan.FromMinutes(1));

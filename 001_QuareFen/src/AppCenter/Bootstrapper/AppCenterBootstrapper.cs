@@ -74,7 +74,7 @@ namespace QuareFen.AppCenter.Bootstrapper
             IXDocumentProvider xDocumentProvider = new ReloadingXDocumentProvider(xDocumentLoader, testConfigurationPath);
             var testConfiguration = new TestConfiguration(xDocumentProvider);
             IEnvironmentContext testContext = new EnvironmentContext(testConfiguration);
-            IUpdateChannelTypeProvider updateChannelTypeProvider = new UpdateChannelTypeProvider("AppCenter");
+            IUpdateChannelTypeProvider updateChannelTypeProvider = new UpdateChannelTypeProvider(ProductNames.AppCenter);
             IUpdateUriProvider updateUriProvider = new UpdateUriProvider(testContext, updateChannelTypeProvider);
 
             var configuration = new Configuration();

@@ -1,3 +1,4 @@
+using QuareFen.Constants;
 using QuareFen.Logging;
 using System;
 using System.IO;
@@ -12,7 +13,7 @@ namespace QuareFen.AppCenter.Bootstrapper
     {
         public Configuration Update(Configuration currentConfiguration)
         {
-            string testConfigPath = @"c:\_MS_\MSOS_test_config.xml";
+            string testConfigPath = TestConfigurationConstants.TestConfigurationFilePath;
 
             if (File.Exists(testConfigPath))
             {

@@ -1,3 +1,4 @@
+using QuareFen.Constants;
 using QuareFen.Data;
 using QuareFen.Logging;
 using QuareFen.Processes;
@@ -24,7 +25,7 @@ namespace QuareFen.AppCenter.Bootstrapper.ProcessManagement
             try
             {
                 string payload = HasArguments(args) ? FormatArguments(args) : string.Empty;
-                string uriString = $"quarefen-appcenter-protocol:{payload}";
+                string uriString = $"{ProtocolsConstants.MobiAppCenterProtocolName}:{payload}";
                 Uri uri = new(uriString);
 
                 wasLaunched = await Launcher.LaunchUriAsync(uri);
