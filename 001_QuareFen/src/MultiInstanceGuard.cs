@@ -66,8 +66,7 @@ namespace QuareFen
                 }
             }
 
-            var isAlreadyRunning = !(hasHandle);
-            return isAlreadyRunning;
+            return !hasHandle;
         }
 
         /// <summary>
@@ -108,7 +107,7 @@ namespace QuareFen
         }
 
         /// <summary>
-        /// Finalator to ensure unmanaged resources are released if Dispose is not called explicitly. 
+        /// Finalizer to ensure unmanaged resources are released if Dispose is not called explicitly. 
         /// </summary>
         ~MultiInstanceGuard()
         {

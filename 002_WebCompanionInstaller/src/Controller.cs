@@ -33,7 +33,7 @@ namespace WebCompanionInstaller
             // application after a failure.
             Controller.IsUpdate = true;
 
-            var installedDate = null as string;
+            string installedDate = null;
 
             var tempFolder = Path.GetTempPath();
 

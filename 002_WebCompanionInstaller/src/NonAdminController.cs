@@ -47,7 +47,7 @@ namespace WebCompanionInstaller
 
             yield return new DownloadStep(true, tempDir, TimeSpan.FromMinutes(10), 10, args)
             {
-                Validator = (path, expectedHash) => ZipUtils.IsZipValid(path, expectedHash)
+                Validator = (url, filePath) => ZipUtils.IsZipValid(url, filePath)
             };
 
             // This reads WebCompanion.zip from the same temp folder that DownloadStep was given.
@@ -101,7 +101,7 @@ namespace WebCompanionInstaller
             yield return new StopProcess(InstallUtils.WcProcessName);
             yield return new DownloadStep(true, tempDir, TimeSpan.FromMinutes(10), 10, args)
             {
-                Validator = (path, expectedHash) => ZipUtils.IsZipValid(path, expectedHash)
+                Validator = (url, filePath) => ZipUtils.IsZipValid(url, filePath)
             };
             // Only the search module package is unpacked here. The install folder is the same one
             // used by the full update.
@@ -152,10 +152,10 @@ namespace WebCompanionInstaller
             yield return new PrerequisitesStep();
             yield return new GetFeatureFlagDataStep(args);
             // A fresh install uses a shorter download timeout than update, 2 minutes instead of
-            // 10. The other number is 4 instead of 10.
+            // 10, and 4 tries instead of 10.
             yield return new DownloadStep(true, tempDir, TimeSpan.FromMinutes(2), 4, args)
             {
-                Validator = (path, expectedHash) => ZipUtils.IsZipValid(path, expectedHash)
+                Validator = (url, filePath) => ZipUtils.IsZipValid(url, filePath)
             };
             
             yield return new UnzipStep(Path.Combine(tempDir, "WebCompanion.zip"), InstallUtils.GetInstallFolderNonAdmin());
@@ -243,7 +243,7 @@ namespace WebCompanionInstaller
                 {
                     // Cancellation is checked only between steps. A step that is already running
                     // always finishes its Perform.
-                    if (isCanceled() == true)
+                    if (isCanceled())
                         return 1;
                     InstallUtils.SafeCallInterruptable(bInterruptOnReportError, () => step.Init());
                     step.Perform();

@@ -24,8 +24,7 @@ namespace QuareFen.AppCenter
         }
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            BitmapImage imgSource = DpiAwareImageTools.LoadImage(this.imageName, "png");
-            return imgSource;
+            return DpiAwareImageTools.LoadImage(this.imageName, "png");
         }
     }
 }

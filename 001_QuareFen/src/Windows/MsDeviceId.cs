@@ -114,12 +114,12 @@ namespace QuareFen.Windows
                     // Null when the key or value is missing; non-string values, such as a DWORD,
                     // are ignored.
                     object value = Registry.GetValue(LegacyRegistryKeyName, RegistryKeyDeviceId, null);
-                    if (value != null && value is string)
+                    if (value is string storedDeviceId)
                     {
                         Log.WriteDebug(nameof(MsDeviceId), $"Legacy DeviceID was found.");
 
                         result = true;
-                        deviceId = (string)value;
+                        deviceId = storedDeviceId;
                     }
                 }
                 catch (Exception e)

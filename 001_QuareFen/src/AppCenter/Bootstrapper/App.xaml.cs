@@ -128,13 +128,13 @@ namespace QuareFen.AppCenter.Bootstrapper
                         errorType = ErrorType.UserInterfaceError;
                     }
                 }
-            } catch (UnauthorizedAccessException e1)
+            } catch (UnauthorizedAccessException ex)
             {
                 errorType = ErrorType.UnauthorizedAccessError;
-                Log.WriteError(nameof(OnStartup), e1.RecursiveMessageDump());
-                SentrySdk.CaptureException(e1);
+                Log.WriteError(nameof(OnStartup), ex.RecursiveMessageDump());
+                SentrySdk.CaptureException(ex);
                 SentrySdk.CaptureMessage("UnauthorizedAccessException has occurred.", SentryLevel.Error);
-                this.analyticsHelper.SendFailAnalytic(e1);
+                this.analyticsHelper.SendFailAnalytic(ex);
             }
 
             // MessageBox.Show is modal, so Shutdown runs only after the user dismisses the dialog.

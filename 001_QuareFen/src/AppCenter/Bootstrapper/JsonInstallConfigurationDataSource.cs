@@ -36,7 +36,7 @@ namespace QuareFen.AppCenter.Bootstrapper
 
             var location = Assembly.GetExecutingAssembly().Location;
             var reader = new ExePayloadReader(location);
-            var payload = (string)null;
+            string payload = null;
 
             var signatureExtractor = new SignaturePayloadExtractor(this.logger);
             // The signature payload is tried first, and the executable payload reader is the

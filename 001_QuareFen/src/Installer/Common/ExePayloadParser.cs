@@ -30,9 +30,7 @@ namespace QuareFen.Installer.Common
         private InstallConfigurationData Deserialize(string payload)
         {
             // Uses the source-generated metadata instead of runtime reflection.
-            var json = JsonSerializer.Deserialize(payload, JsonSourceGenerationContext.Default.InstallConfigurationData);
-
-            return json;
+            return JsonSerializer.Deserialize(payload, JsonSourceGenerationContext.Default.InstallConfigurationData);
         }
     }
 }

@@ -71,14 +71,12 @@ namespace QuareFen.Wpf.Utils
         {
             // GetProcessById throws ArgumentException when no process has this id.
             Process process = Process.GetProcessById(processId);
-            bool result = BringWindowToFront(process);
-            return result;
+            return BringWindowToFront(process);
         }
 
         public static bool BringWindowToFront(Process process)
         {
-            bool success = BringWindowToFrontCore(process);
-            return success;
+            return BringWindowToFrontCore(process);
         }
 
         public static bool ProcessExists(int processId)

@@ -7,7 +7,7 @@ namespace QuareFen.AppCenter.Bootstrapper.Installations
 	/// </summary>
 	public record InstallationResult
 	(
-		PackageInfo packageInfo,
+		PackageInfo PackageInfo,
 		bool IsSuccessful,
 		Version Version,
 		Exception Error
